@@ -1,0 +1,47 @@
+using Resto.Front.Api.LogisticsConnectorPlugin.Extensions;
+using System;
+
+namespace Resto.Front.Api.LogisticsConnectorPlugin.Helpers
+{
+    public class DeliveryCommentBuilder
+    {
+        private const string OneSyncTag = "3pl";
+        private const int CommentMaxLength = 500;
+
+        public static string AddOrReplaceInfo(string comment, string _3plInfo)
+        {
+            var editComment = "";
+
+            // A tagged comment with no newline is dropped entirely and replaced by the new info.
+            if (comment != null && comment.StartsWith(OneSyncTag))
+            {
+                var index = comment.IndexOf('\n');
+                // Skip the tag line plus one more character, e.g. "3pl: x\n\nold" gives "old";
+                // Math.Min stops the start passing the end.
+                if (index != -1)
+                    editComment = comment.Substring(Math.Min(index + 2, comment.Length));
+            }
+            else
+                editComment = comment;
+
+            var buildedComment = BuildComment(editComment, _3plInfo);
+
+            // The result is cut to 500 characters, which can clip the tail of the original
+            // comment.
+            if (buildedComment == null || buildedComment.Length <= CommentMaxLength)
+                return buildedComment;
+
+            return buildedComment.Substring(0, CommentMaxLength);
+        }
+
+        private static string BuildComment(string originalComment, string _3plInfo)
+        {
+            if (_3plInfo.IsNullOrEmpty())
+                return originalComment;
+
+            return originalComment.IsNullOrEmpty() ?
+                $"{OneSyncTag}: {_3plInfo}" :
+                $"{OneSyncTag}: {_3plInfo}\n\n{originalComment}";
+        }
+    }
+}
