@@ -22,7 +22,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Data
         
         [XmlArray("MetricsHistory")]
         [XmlArrayItem("UserMetrics")]
-        public List<UserMetrics> MetricsHistory { get; set; }
+        public List<UserMetrics> MetricsHistory { get; set; } = new List<UserMetrics>();
 
         private static readonly TimeSpan JitterWindowForSendMetrics = TimeSpan.FromHours(12);
     }

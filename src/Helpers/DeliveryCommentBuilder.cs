@@ -34,6 +34,23 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Helpers
             return buildedComment.Substring(0, CommentMaxLength);
         }
 
+        /// <summary>
+        /// The reverse of AddOrReplaceInfo: drops the tagged part when its line is "3pl: _3plInfo",
+        /// or whatever it holds when _3plInfo is null. Other comments come back unchanged.
+        /// </summary>
+        public static string RemoveInfo(string comment, string _3plInfo)
+        {
+            if (comment == null || !comment.StartsWith(OneSyncTag))
+                return comment;
+
+            var index = comment.IndexOf('\n');
+            var tagLine = index == -1 ? comment : comment.Substring(0, index);
+            if (_3plInfo != null && tagLine != $"{OneSyncTag}: {_3plInfo}")
+                return comment;
+
+            return index == -1 ? "" : comment.Substring(Math.Min(index + 2, comment.Length));
+        }
+
         private static string BuildComment(string originalComment, string _3plInfo)
         {
             if (_3plInfo.IsNullOrEmpty())

@@ -46,6 +46,35 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Helpers
                 case "CancelledWithItemsOnHands": return RideStatus.CancelledWithItemsOnHands;
                 case "Failed": return RideStatus.Failed;
                 case "Error": return RideStatus.Error;
+                case "Undefined": return RideStatus.Undefined;
+                case "Created": return RideStatus.Created;
+                case "Dispatching": return RideStatus.Dispatching;
+                case "Dispatched": return RideStatus.Dispatched;
+                case "EstimateError": return RideStatus.EstimateError;
+                case "ConfirmationRequired": return RideStatus.ConfirmationRequired;
+                case "WaitingForConfirmation": return RideStatus.WaitingForConfirmation;
+                case "AcceptedByPerformer": return RideStatus.AcceptedByPerformer;
+                case "WaitingForCourier": return RideStatus.WaitingForCourier;
+                case "CourierSearch": return RideStatus.CourierSearch;
+                case "CourierSearchTimeout": return RideStatus.CourierSearchTimeout;
+                case "CourierGoingToOrderOrigin": return RideStatus.CourierGoingToOrderOrigin;
+                case "CourierComeToOrderOrigin": return RideStatus.CourierComeToOrderOrigin;
+                case "ReceiptCodeRequired": return RideStatus.ReceiptCodeRequired;
+                case "WaitingForShipment": return RideStatus.WaitingForShipment;
+                case "WillBuy": return RideStatus.WillBuy;
+                case "InDelivery": return RideStatus.InDelivery;
+                case "PaymentRequired": return RideStatus.PaymentRequired;
+                case "CourierComeToOrderDestination": return RideStatus.CourierComeToOrderDestination;
+                case "Arrived": return RideStatus.Arrived;
+                case "CompletionCodeRequired": return RideStatus.CompletionCodeRequired;
+                case "Completed": return RideStatus.Completed;
+                case "ReturningRegistered": return RideStatus.ReturningRegistered;
+                case "ReturnCodeRequired": return RideStatus.ReturnCodeRequired;
+                case "ReturnCompleted": return RideStatus.ReturnCompleted;
+                case "CancelledByWarehouseAdministrator": return RideStatus.CancelledByWarehouseAdministrator;
+                case "CancelledSoon": return RideStatus.CancelledSoon;
+                case "RideIsOver": return RideStatus.RideIsOver;
+                case "DeliveryError": return RideStatus.DeliveryError;
                 // Null, empty or unrecognized text lands here; the message quotes the received
                 // text.
                 default: throw new ArgumentException($"Unknown {nameof(RideStatus)} value: '{status}'", nameof(status));

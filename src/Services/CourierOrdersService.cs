@@ -75,7 +75,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
                 return;
             // Ignores events where activity did not change. A null OldValue counts as a change,
             // and a null NewValue falls through to removal.
-            if(args.OldValue != null && args.OldValue.IsActive == args.NewValue.IsActive) 
+            if(args.OldValue != null && args.OldValue.IsActive == args.NewValue?.IsActive) 
                 return;
             
             if (args.NewValue?.IsActive == true)

@@ -255,10 +255,10 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 
 			return InvokeOperation(order =>
 			{
-				log.Info($"Trying to set delivery status for delivery order {order.ToLogString()} to {DeliveryStatus.DELIVERED}.");
+				log.Info($"Trying to set delivery status for delivery order {order.ToLogString()} to {DeliveryStatus.Delivered}.");
 				var credentials = operationService.GetDefaultCredentials();
 				operationService.SetDeliveryDelivered(order, credentials);
-				log.Info($"Delivery status for delivery order {order.ToLogString()} was successfully changed to {DeliveryStatus.DELIVERED}.");
+				log.Info($"Delivery status for delivery order {order.ToLogString()} was successfully changed to {DeliveryStatus.Delivered}.");
 			}, deliveryOrder);
 		}
 

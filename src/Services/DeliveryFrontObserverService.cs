@@ -139,9 +139,9 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 					previousStatus: storedStatus,
 					currentStatus: currentStatus));
 
-				// Once a delivery is CLOSED it is dropped from both caches. A later event for it
+				// Once a delivery is Closed it is dropped from both caches. A later event for it
 				// is treated as first-seen again.
-				if (currentStatus == DeliveryStatus.CLOSED)
+				if (currentStatus == DeliveryStatus.Closed)
 				{
 					courierCache.Remove(deliveryId);
 					deliveryStatusCache.Remove(deliveryId);

@@ -16,7 +16,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
     /// <summary>
     /// Сервис, который отвечает за взаимодействие с системами доставки
     /// </summary>
-    internal class IntegrationService : IIntegrationService, IDisposable
+    internal partial class IntegrationService : IIntegrationService, IDisposable
     {
         /// <summary>
         /// Counted from the end of one update to the start of the next, so with the 60-second
@@ -62,28 +62,6 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
         }
 
         /// <summary>
-        /// Update failures are logged and the loop goes on. Cancellation ends it through the
-        /// exception Task.Delay throws, which is outside the try.
-        /// </summary>
-        private async Task RunUpdateLoopAsync(CancellationToken cancellationToken)
-        {
-            await Task.Delay(InitialUpdateDelay, cancellationToken);
-
-            while (!cancellationToken.IsCancellationRequested)
-            {
-                try
-                {
-                    await UpdateEcsListAsync();
-                }
-                catch (Exception e)
-                {
-                    log.Error(e.Message, e);
-                }
-                await Task.Delay(IntervalBetweenUpdates, cancellationToken);
-            }
-        }
-
-        /// <summary>
         /// Обновляет список систем доставки и проверяет, что он валиден
         /// </summary>
         public async Task UpdateEcsListAsync()
@@ -114,27 +92,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 
                 log.Info($"Call to GetEcsList() is successful. Plugin received {response.EcsInfo.Length} ECSs.");
 
-                HashSet<string> updatedKeys = new HashSet<string>();
-
-                foreach (BaseEcsSystem ecsSystem in response.EcsInfo)
-                {
-                    // The key is the type name without "EcsSystem". For example, a type
-                    // OneSyncEcsSystem gives "OneSync", the key IsActive is asked for. With two
-                    // systems of one type, the last one wins.
-                    string ecsKey = ecsSystem.GetType().Name.Replace("EcsSystem", "");
-                    updatedKeys.Add(ecsKey);
-                    EcsSystems[ecsKey] = ecsSystem;
-                }
-
-                // Keys is a snapshot, so removing entries inside this loop is allowed. Systems
-                // absent from the response are dropped.
-                foreach (var key in EcsSystems.Keys)
-                {
-                    if (!updatedKeys.Contains(key))
-                    {
-                        EcsSystems.TryRemove(key, out _);
-                    }
-                }
+                UpdateEcsSystems(response.EcsInfo);
             }
             catch (ExchangeDisabledException e)
             {

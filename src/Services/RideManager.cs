@@ -40,7 +40,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
         /// PerformerNotFound are included, so a ride that fails to find a courier ends here too.
         /// </summary>
         public static RideStatus[] TerminalStatuses =
-            new[] { RideStatus.Canceled, RideStatus.RideIsOver, RideStatus.DeliveryError, RideStatus.PerformerNotFound, RideStatus.Estimating };
+            new[] { RideStatus.Cancelled, RideStatus.RideIsOver, RideStatus.DeliveryError, RideStatus.PerformerNotFound, RideStatus.Estimating };
 
         public RideManager(
             IOperationService operationService,
@@ -341,7 +341,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 
         private void CheckRideOnCancelled(IDeliveryOrder order, RideStatus rideStatus)
         {
-            // This check reacts to RideIsOver, not Canceled, and reports it to staff as a
+            // This check reacts to RideIsOver, not Cancelled, and reports it to staff as a
             // cancellation.
             if (rideStatus == RideStatus.RideIsOver)
             {

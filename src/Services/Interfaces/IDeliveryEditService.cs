@@ -36,6 +36,6 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services.Interfaces
 		/// <param name="orderId">ID заказа</param>
 		/// <param name="problemMessage">Текст проблемы который нужно убрать</param>
 		/// <param name="suppressExceptions">Подавлять исключения (true по умолчанию)</param>
-		DeliveryOperationResult TryReset3plInfo(Guid orderId, string problemMessage, bool suppressExceptions = true);
+		DeliveryOperationResult TryReset3plInfo(Guid orderId, string problemMessage = null, bool suppressExceptions = true);
 	}
 }

@@ -1,0 +1,8 @@
+namespace Resto.Front.Api.LogisticsConnectorPlugin.Models
+{
+    public enum DeliveryChangesConfirmationSource
+    {
+        Confirmed,
+        Rejected
+    }
+}

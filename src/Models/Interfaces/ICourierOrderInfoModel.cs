@@ -1,0 +1,6 @@
+namespace Resto.Front.Api.LogisticsConnectorPlugin.Models.Interfaces
+{
+    public interface ICourierOrderInfoModel
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Resto.Front.Api.LogisticsConnectorPlugin.Services.Interfaces
+{
+    internal interface IPersonalSessionService
+    {
+    }
+}
