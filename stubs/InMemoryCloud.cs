@@ -1,6 +1,7 @@
 // Stand-in for the cloud that the plug-in calls through CloudApiClient, which can't be had here.
 // It answers JSON computed from its own state and the request; nothing is canned.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using iikoTransport.EmployeesService.Contracts.FrontPlugin;
@@ -40,25 +41,25 @@ namespace Stubs
         public HashSet<Guid> OrdersNotReceived { get; } = new HashSet<Guid>();
 
         /// <summary>
-        /// Booked rides by order id, with the reason once a ride is cancelled.
+        /// Rides by order id: null while booked, the reason once cancelled.
         /// </summary>
-        public Dictionary<Guid, string> Rides { get; } = new Dictionary<Guid, string>();
+        public ConcurrentDictionary<Guid, string> Rides { get; } = new ConcurrentDictionary<Guid, string>();
 
         /// <summary>
         /// Banner clicks received, by CrmId and day.
         /// </summary>
-        public Dictionary<(int crmId, string date), JToken> BannerClicks { get; } = new Dictionary<(int, string), JToken>();
+        public ConcurrentDictionary<(int crmId, string date), JToken> BannerClicks { get; } = new ConcurrentDictionary<(int, string), JToken>();
 
         /// <summary>
         /// Every route called, in order.
         /// </summary>
-        public List<string> Calls { get; } = new List<string>();
+        public ConcurrentQueue<string> Calls { get; } = new ConcurrentQueue<string>();
 
         public string Answer(string route, string requestJson)
         {
             lock (sync)
             {
-                Calls.Add(route);
+                Calls.Enqueue(route);
                 var request = JToken.Parse(requestJson);
                 switch (route)
                 {
@@ -98,12 +99,6 @@ namespace Stubs
                 response.Status = "OrderNotFound";
                 response.HttpStatusCode = 404;
                 response.ErrorMessage = $"Order {orderId} not found.";
-            }
-            else if (Rides.TryGetValue(orderId, out var cancellation) && cancellation == null)
-            {
-                response.Status = "AlreadyExists";
-                response.HttpStatusCode = 409;
-                response.ErrorMessage = $"A ride is already booked for order {orderId}.";
             }
             else
             {

@@ -2,6 +2,7 @@
 // users, delivery orders with their external data, the restaurant, cafe sessions, screens, buttons
 // and error messages in memory. Every change it makes raises DeliveryOrderChanged synchronously.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
@@ -40,7 +41,7 @@ namespace Stubs
 
         public User CurrentUser { get; set; }
 
-        public List<string> ErrorMessages { get; } = new List<string>();
+        public ConcurrentQueue<string> ErrorMessages { get; } = new ConcurrentQueue<string>();
 
         public List<(string caption, Action<(IViewManager viewManager, IReceiptPrinter printer)> callback)> Buttons { get; } =
             new List<(string, Action<(IViewManager, IReceiptPrinter)>)>();
@@ -124,7 +125,7 @@ namespace Stubs
         public string TryGetOrderExternalDataByKey(IOrder order, string key)
         {
             lock (sync)
-                return Find(order.Id)?.ExternalData.TryGetValue(key, out var value) == true ? value : null;
+                return ((DeliveryOrder)order).ExternalData.TryGetValue(key, out var value) ? value : null;
         }
 
         public IReadOnlyList<IUser> GetUsers(bool includeDeleted)
@@ -188,8 +189,7 @@ namespace Stubs
 
         public void AddErrorMessage(string message, string source, TimeSpan? displayTime = null)
         {
-            lock (sync)
-                ErrorMessages.Add(message);
+            ErrorMessages.Enqueue(message);
         }
 
         public (Guid buttonId, IDisposable button) AddButtonToDeliveriesScreen(string caption, bool isChecked, bool isEnabled, Action<(IViewManager viewManager, IReceiptPrinter printer)> callback, string iconGeometry)
