@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using System.Threading;
 using iikoTransport.EmployeesService.Contracts.FrontPlugin.OneSync;
 using Resto.Front.Api;
@@ -82,6 +84,17 @@ namespace LogisticsConnectorPlugin.Tests
 
         public DeliveryOrder AddDelivery(int number, DeliveryStatus status = DeliveryStatus.New) =>
             Host.AddDeliveryOrder(new DeliveryOrder { Number = number, DeliveryStatus = status });
+
+        /// <summary>
+        /// A config whose history holds the days, each with three clicks of one user.
+        /// </summary>
+        public static void WriteConfigDays(string configPath, int crmId, params DateTime[] days) =>
+            new XElement("Config", new XElement("MetricsHistory", days.Select(day => new XElement("UserMetrics",
+                new XElement("Date", day), new XElement("CrmId", crmId),
+                new XElement("Data", new XElement("UserData", new XElement("UserId", Guid.NewGuid()), new XElement("Clicks", 3))))))).Save(configPath);
+
+        public static List<DateTime> ConfigDays(string configPath) =>
+            XDocument.Load(configPath).Root.Element("MetricsHistory").Elements("UserMetrics").Select(m => (DateTime)m.Element("Date")).ToList();
 
         public int LogCount(string text) => Log.Lines.Count(l => l.Contains(text));
 
