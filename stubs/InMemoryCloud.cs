@@ -66,9 +66,9 @@ namespace Stubs
                     case "PluginsEmployees/GetEcsList":
                         return GetEcsList();
                     case "PluginsOneSyncEcs/CreateDelivery":
-                        return CreateDelivery(request.Value<Guid>("OrderId"));
+                        return CreateDelivery(request["OrderId"].ToObject<Guid>());
                     case "PluginsOneSyncEcs/CancelDelivery":
-                        return CancelDelivery(request.Value<Guid>("OrderId"), request.Value<string>("Reason"));
+                        return CancelDelivery(request["OrderId"].ToObject<Guid>(), request.Value<string>("Reason"));
                     case "api/internal/onesync/banner-clicks":
                         return StoreBannerClicks(request.Value<int>("CrmId"), request.Value<string>("Date"), request["Data"]);
                     default:
