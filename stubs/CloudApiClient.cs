@@ -34,15 +34,13 @@ namespace Resto.Front.Api.CloudApi.Client
         }
     }
 
+    /// <summary>
+    /// The in-process cloud answers at once: the settings are taken and not used.
+    /// </summary>
     public sealed class CallSettings
     {
-        public string CorrelationId { get; }
-        public TimeSpan Timeout { get; }
-
         public CallSettings(string correlationId, TimeSpan timeout)
         {
-            CorrelationId = correlationId;
-            Timeout = timeout;
         }
     }
 
