@@ -110,6 +110,22 @@ namespace LogisticsConnectorPlugin.Tests
         }
 
         [Fact]
+        public void AnExternalCourierReplacedByAnotherCancelsTheOldRideBeforeBookingTheNew()
+        {
+            using (var test = new TestHost().Start().WithOneSync())
+            {
+                var order = BookRide(test, test.AddDelivery(7));
+
+                test.Host.Change(order, o => o.Courier = test.Host.AddUser("Служба курьеров 2", "ecs_service_courier"));
+
+                Wait.Until(() => test.Cloud.Calls.Count(c => c == CreateDelivery) == 2);
+                Wait.Until(() => test.Cloud.Rides[order.Id] == null);
+                test.Host.Change(order, o => o.ExternalData["courierName3pl"] = "Иван Петров");
+                Assert.Equal("3pl: Иван Петров", order.Comment);
+            }
+        }
+
+        [Fact]
         public void AnUntrackedRideOfAReplacedCourierResetsThe3plInfoUnlessTheRideIsOver()
         {
             using (var test = new TestHost().Start().WithOneSync())
@@ -231,11 +247,13 @@ namespace LogisticsConnectorPlugin.Tests
             using (var test = new TestHost().Start().WithOneSync())
             {
                 var notFound = BookRide(test, test.AddDelivery(1));
-                var over = BookRide(test, test.AddDelivery(2));
-                over.ProblemComment = "3pl: " + string.Format(UIResources.RideCancelledByOneSyncFormat, 2);
-                over.HasProblem = true;
+                var cancelled = BookRide(test, test.AddDelivery(2));
+                var over = BookRide(test, test.AddDelivery(3));
+                cancelled.ProblemComment = "3pl: " + string.Format(UIResources.RideCancelledByOneSyncFormat, 2);
+                cancelled.HasProblem = true;
 
                 test.Host.Change(notFound, o => o.ExternalData["status3pl"] = "PerformerNotFound");
+                test.Host.Change(cancelled, o => o.ExternalData["status3pl"] = "Cancelled");
                 test.Host.Change(over, o => o.ExternalData["status3pl"] = "RideIsOver");
                 test.Host.Change(notFound, o => o.ExternalData["courierName3pl"] = "Иван Петров");
 
@@ -243,8 +261,10 @@ namespace LogisticsConnectorPlugin.Tests
                 Assert.Equal("3pl: " + UIResources.PerformerNotFound, notFound.ProblemComment);
                 Assert.Equal("3pl: PerformerNotFound", notFound.Comment);
                 Assert.Contains(string.Format(UIResources.RideCancelledByOneSyncFormat, 2), test.Host.ErrorMessages);
-                Assert.False(over.HasProblem);
-                Assert.Null(over.Comment);
+                Assert.False(cancelled.HasProblem);
+                Assert.Null(cancelled.Comment);
+                Assert.DoesNotContain(string.Format(UIResources.RideCancelledByOneSyncFormat, 3), test.Host.ErrorMessages);
+                Assert.Equal("3pl: RideIsOver", over.Comment);
             }
         }
     }

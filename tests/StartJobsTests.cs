@@ -36,8 +36,8 @@ namespace LogisticsConnectorPlugin.Tests
                 test.Host.ShowScreen(new Screen());
                 test.Host.Change(order, o => o.Courier = test.Courier);
                 test.Host.OpenCafeSession(DateTime.Now);
-                Wait.Until(() => test.LogCount("Failed to update ECS list on cafe session opening") == 1);
 
+                Assert.Equal(0, test.LogCount("Detected cafe session opening"));
                 Assert.Single(test.ViewManager.Shown);
                 Assert.Empty(test.Cloud.Calls);
                 Assert.Equal(1, test.LogCount("LogisticsConnectorPlugin: Stopped."));

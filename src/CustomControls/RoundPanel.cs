@@ -33,9 +33,9 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.CustomControls
 			// With N children, centerAngle is π/N and each child sits 2π/N further round the ring.
 			// The ring radius k and the child radius r = k·tan(π/N) satisfy k + r = min(width,
 			// height) / 2. For example, with 4 children and 100 px, k = 25, r = 25 and each child
-			// is 50×50.
+			// is 50×50. A single child gives tan(π), a hair below 0, which is taken as 0.
 			var centerAngle = Math.PI / InternalChildren.Count;
-			var tan = Math.Tan(centerAngle);
+			var tan = Math.Max(0, Math.Tan(centerAngle));
 			var k = Math.Min(availableSize.Width, availableSize.Height) / (2 * (1 + tan));
 			var r = k * tan;
 			var childSize = new Size(2 * r, 2 * r);
@@ -59,7 +59,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.CustomControls
 		protected override Size ArrangeOverride(Size finalSize)
 		{
 			var centerAngle = Math.PI / InternalChildren.Count;
-			var tan = Math.Tan(centerAngle);
+			var tan = Math.Max(0, Math.Tan(centerAngle));
 			var k = Math.Min(finalSize.Width, finalSize.Height) / (2 * (1 + tan));
 			var r = k * tan;
 			var childSize = new Size(2 * r, 2 * r);

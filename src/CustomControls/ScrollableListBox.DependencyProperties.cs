@@ -111,7 +111,11 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.CustomControls
         private void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // A size change alters the viewport, so both directions are recomputed from the
-            // current ScrollViewer metrics.
+            // current ScrollViewer metrics, once the template has one.
+            if (this.ScrollViewer == null)
+            {
+                return;
+            }
             this.UpdateCanVerticalScroll(this.ScrollViewer.VerticalOffset, this.ScrollViewer.ExtentHeight, this.ScrollViewer.ViewportHeight);
             this.UpdateCanHorizontalScroll(this.ScrollViewer.HorizontalOffset, this.ScrollViewer.ExtentWidth, this.ScrollViewer.ViewportWidth);
         }
@@ -240,12 +244,12 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.CustomControls
                     return null;
                 }
                 Grid firstChildGrid = VisualTreeHelper.GetChild(ScrollViewer, 0) as Grid;
-                if (firstChildGrid == null || VisualTreeHelper.GetChildrenCount(firstChildGrid) < 2)
+                if (firstChildGrid == null || VisualTreeHelper.GetChildrenCount(firstChildGrid) < 3)
                 {
                     return null;
                 }
-                // The horizontal bar is read from the same grid position as the vertical one.
-                ScrollBar horizontalScrollBar = VisualTreeHelper.GetChild(firstChildGrid, 1) as ScrollBar;
+                // The horizontal bar is read from the grid position after the vertical one.
+                ScrollBar horizontalScrollBar = VisualTreeHelper.GetChild(firstChildGrid, 2) as ScrollBar;
                 return horizontalScrollBar;
             }
         }
@@ -301,14 +305,8 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.CustomControls
         {
             // When HandleEvents is false, the mouse press is never marked handled and reaches the
             // items as usual.
-            if (ScrollViewer == null || VerticalScrollBar == null || !VerticalScrollBar.IsMouseOver)
-            {
-                if (HandleEvents)
-                {
-                    e.Handled = true;
-                }
-            }
-            if (ScrollViewer == null || HorizontalScrollBar == null || !HorizontalScrollBar.IsMouseOver)
+            if ((ScrollViewer == null || VerticalScrollBar == null || !VerticalScrollBar.IsMouseOver)
+                && (ScrollViewer == null || HorizontalScrollBar == null || !HorizontalScrollBar.IsMouseOver))
             {
                 if (HandleEvents)
                 {

@@ -35,6 +35,8 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
         
         private IDisposable authByUserLicenseSubscription;
 
+        private readonly IDisposable cafeSessionOpeningSubscription;
+
         /// <summary>
         /// Authenticated once and reused for every later open and close.
         /// </summary>
@@ -63,7 +65,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
             // Both handlers drive the courier session. EcsUpdated decides between open and close
             // from the OneSync activity.
             integrationService.EcsUpdated += OnEcsUpdated;
-            notificationService.CafeSessionOpening.Subscribe(OnCafeSessionOpening);
+            cafeSessionOpeningSubscription = notificationService.CafeSessionOpening.Subscribe(OnCafeSessionOpening);
         }
 
         /// <summary>
@@ -230,8 +232,10 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 
         public void Dispose()
         {
-            // Stops reacting to list updates and releases the license slot, if one was taken.
+            // Stops reacting to list updates and cafe session openings and releases the license
+            // slot, if one was taken.
             integrationService.EcsUpdated -= OnEcsUpdated;
+            cafeSessionOpeningSubscription.Dispose();
             authByUserLicenseSubscription?.Dispose();
         }
     }

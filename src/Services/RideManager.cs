@@ -110,13 +110,6 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
             try
             {
                 IDeliveryOrder deliveryOrder = operationService.GetDeliveryOrderById(e.OrderId);
-                // A ride for the new external courier is booked before the previous courier's ride
-                // is handled. Both happen when one external courier replaces another.
-                if (e.NewCourier is not null && e.NewCourier.IsExternalCourier())
-                {
-                    await CreateRide(e.OrderId);
-                }
-
                 // Only external previous couriers are handled. Switching away from an internal
                 // courier needs no cleanup.
                 if (e.PreviousCourierId.HasValue)
@@ -126,22 +119,30 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
                     if (isPreviousExternalCourier)
                     {
                         // Tracking means the previous ride is still active, so it is cancelled.
-                        // The return skips the reset below because CancelRide resets the 3pl info
+                        // The reset below is skipped because CancelRide resets the 3pl info
                         // itself on success.
                         if (rideObserverService.IsTracking(deliveryOrder))
                         {
                             // Cancellation of previous delivery ride will become if previous ride is still in progress
                             await CancelRide(e.OrderId, CancellationReasonCourierChanged);
-                            return;
                         }
-
-                        // If the previous ride has finished, keep the 'delivered' status to avoid resetting its data
-                        var rideStatus = deliveryOrder.GetRideStatus3pl(operationService);
-                        if (rideStatus != RideStatus.RideIsOver)
+                        else
                         {
-                            deliveryEditService.TryReset3plInfo(deliveryOrder.Id);
+                            // If the previous ride has finished, keep the 'delivered' status to avoid resetting its data
+                            var rideStatus = deliveryOrder.GetRideStatus3pl(operationService);
+                            if (rideStatus != RideStatus.RideIsOver)
+                            {
+                                deliveryEditService.TryReset3plInfo(deliveryOrder.Id);
+                            }
                         }
                     }
+                }
+
+                // The ride for the new external courier is booked after the previous courier's
+                // ride is handled: both rides share the order id, so a later cancel would hit it.
+                if (e.NewCourier is not null && e.NewCourier.IsExternalCourier())
+                {
+                    await CreateRide(e.OrderId);
                 }
             }
             catch (Exception exception)
@@ -322,12 +323,12 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
                     CheckRideOnErrorStatus(e.OrderId, rideStatus);
                     CheckRideOnDelivered(order, rideStatus);
 
-                    // After RideIsOver the 3pl info may already have been reset by
+                    // After Cancelled the 3pl info may already have been reset by
                     // CheckRideOnCancelled. Rewriting the comment would bring back stale values.
-                    status3plChanged = rideStatus == RideStatus.RideIsOver;
+                    status3plChanged = rideStatus == RideStatus.Cancelled;
                 }
 
-                // Skip updating 3pl info when RideIsOver, since deliveryEditService.TryReset3plInfo may have reset all statuses already
+                // Skip updating 3pl info when Cancelled, since deliveryEditService.TryReset3plInfo may have reset all statuses already
                 if (!status3plChanged)
                 {
                     Update3plInfo(order, changedValues);
@@ -341,9 +342,8 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 
         private void CheckRideOnCancelled(IDeliveryOrder order, RideStatus rideStatus)
         {
-            // This check reacts to RideIsOver, not Cancelled, and reports it to staff as a
-            // cancellation.
-            if (rideStatus == RideStatus.RideIsOver)
+            // A ride that ends normally reports RideIsOver, which is no cancellation.
+            if (rideStatus == RideStatus.Cancelled)
             {
                 var message = string.Format(UIResources.RideCancelledByOneSyncFormat, order.Number);
                 operationService.AddErrorMessage(message, PluginName);

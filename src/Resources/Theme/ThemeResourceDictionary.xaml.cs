@@ -24,9 +24,9 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Resources.Theme
 				return;
 
 			// Если в данном экземпляре словаря ресурса нет и он не в общем кеше, то ищем в текущей теме
-			value = ThemeManager.GetResourceValue((string)key, out canCache);
+			value = ThemeManager.GetResourceValue((string)key, out var isCacheable);
 
-			if (!canCache)
+			if (isCacheable)
 				Cache.Add(key, value);
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 
@@ -21,7 +22,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Data.Metrics.DataContracts
         public SendMetricsRequest(DateTime date, int crmId, IEnumerable<Data.Metrics.UserData> data)
         {
             // Only the date part is sent. The time of day and DateTime.Kind are dropped.
-            Date = date.ToString("yyyy-MM-dd");
+            Date = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             CrmId = crmId;
             // Copies into the wire type. Its property name User_id sets the serialized field name.
             Data = data.Select(d => new UserData(d.UserId, d.Clicks)).ToList();
