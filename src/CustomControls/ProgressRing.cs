@@ -147,7 +147,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.CustomControls
 				if (itemIndex >= ItemsCount)
 					itemIndex -= ItemsCount;
 				
-				items[itemIndex].Color = new System.Windows.Media.Color { R = color.R, G = color.G, B = color.B, A = Math.Max((Byte)0, (Byte)alpha) };
+				items[itemIndex].Color = new System.Windows.Media.Color { R = color.R, G = color.G, B = color.B, A = (byte)alpha };
 				alpha += alphaStep;
 			}
 

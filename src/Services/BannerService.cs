@@ -127,7 +127,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
             {
                 // Each transition changes the banner only once. Repeated events for the same kind
                 // of screen neither re-show nor re-close it.
-                if (screen is IDeliveryOrderEditScreen deliveryOrderEditScreen && !integrationService.IsActive("OneSync"))
+                if (screen is IDeliveryOrderEditScreen deliveryOrderEditScreen && !integrationService.IsActive(IntegrationService.ECS_ONESYNC_NAME))
                 {
                     // Отобразить баннер, если он не отображен
                     if (!bannerOpened)

@@ -63,7 +63,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
             this.viewManager = viewManager;
             // Covers an integration that is already active at construction, before any change
             // event arrives.
-            if (integrationService.IsActive("OneSync"))
+            if (integrationService.IsActive(IntegrationService.ECS_ONESYNC_NAME))
                 AddCourierOrdersButton();
 
             integrationService.EcsChanged += IntegrationService_EcsChanged;
@@ -71,7 +71,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
         
         private void IntegrationService_EcsChanged(object sender, EcsChangedEventArgs args)
         {
-            if (args.EcsName != "OneSync")
+            if (args.EcsName != IntegrationService.ECS_ONESYNC_NAME)
                 return;
             // Ignores events where activity did not change. A null OldValue counts as a change,
             // and a null NewValue falls through to removal.
