@@ -48,8 +48,8 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Extensions
 			// The +10 keeps tolerance nonzero near zero: 1 vs 1+1e-16 gives eps ≈ 2.7e-15, so
 			// close.
 			double eps = (Math.Abs(value1) + Math.Abs(value2) + 10.0) * 2.2204460492503131E-16;
-			double num = value1 - value2;
-			return -eps < num && eps > num;
+			double difference = value1 - value2;
+			return -eps < difference && eps > difference;
 		}
 	}
 }

@@ -24,14 +24,14 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Helpers
             else
                 editComment = comment;
 
-            var buildedComment = BuildComment(editComment, _3plInfo);
+            var builtComment = BuildComment(editComment, _3plInfo);
 
             // The result is cut to 500 characters, which can clip the tail of the original
             // comment.
-            if (buildedComment == null || buildedComment.Length <= CommentMaxLength)
-                return buildedComment;
+            if (builtComment == null || builtComment.Length <= CommentMaxLength)
+                return builtComment;
 
-            return buildedComment.Substring(0, CommentMaxLength);
+            return builtComment.Substring(0, CommentMaxLength);
         }
 
         /// <summary>

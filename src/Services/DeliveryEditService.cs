@@ -98,9 +98,9 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 			// This is checked before TryRemove only to tell "nothing queued" apart from "queued,
 			// but another thread removed it in between". Only the second case is logged.
 			var hadPendingOperation = nonProcessedOperations.ContainsKey(orderId);
-			if (nonProcessedOperations.TryRemove(orderId, out var rec))
+			if (nonProcessedOperations.TryRemove(orderId, out var pendingOperation))
 			{
-				var (operation, operationName) = rec;
+				var (operation, operationName) = pendingOperation;
 				var deliveryOrder = operationService.TryGetDeliveryOrderById(orderId);
 				if (deliveryOrder == null)
 				{
@@ -340,7 +340,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 				var credentials = operationService.GetDefaultCredentials();
 				operationService.SubmitChanges(editSession, credentials);
 				log.Info($"3PL comment in the delivery order {order.ToLogString()} was successfully removed for problem '{problemMessage}'.");
-			}, deliveryOrder, "Reset3plInfo");
+			}, deliveryOrder, nameof(Reset3plInfo));
 		}
 
 		public void Dispose()

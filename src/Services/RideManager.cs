@@ -163,7 +163,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
                     return;
                 }
 
-                var oneSyncEcs = integrationService.TryGetIntegration<OneSyncEcsSystem>("OneSync");
+                var oneSyncEcs = integrationService.TryGetIntegration<OneSyncEcsSystem>(IntegrationService.ECS_ONESYNC_NAME);
                 if (oneSyncEcs == null)
                 {
                     throw new InvalidOperationException("Integration 'OneSync' is not available.");
@@ -275,17 +275,17 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
                 }
                 else
                 {
-                    ShowErrorAndStopTracking(response.ErrorMessage);
+                    ShowErrorAndSetProblem(response.ErrorMessage);
                 }
             }
             catch (Exception exception)
             {
-                ShowErrorAndStopTracking();
+                ShowErrorAndSetProblem();
                 log.Error(exception.Message, exception);
             }
 
             // Unlike the CreateRide helper, this one never stops tracking.
-            void ShowErrorAndStopTracking(string? responseError = null)
+            void ShowErrorAndSetProblem(string? responseError = null)
             {
                 if (responseError != null)
                 {
@@ -304,7 +304,7 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
             {
                 IDeliveryOrder order = operationService.GetDeliveryOrderById(e.OrderId);
                 IReadOnlyDictionary<string, (string oldValue, string newValue)> changedValues = e.ChangedValues;
-                var status3plChanged = false;
+                var rideCancelled = false;
                 // Status handling runs only when status3pl is in the change set with a different
                 // value. Other external data changes go straight to the comment update.
                 if (changedValues.TryGetValue("status3pl", out var statusValues)
@@ -325,11 +325,11 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.Services
 
                     // After Cancelled the 3pl info may already have been reset by
                     // CheckRideOnCancelled. Rewriting the comment would bring back stale values.
-                    status3plChanged = rideStatus == RideStatus.Cancelled;
+                    rideCancelled = rideStatus == RideStatus.Cancelled;
                 }
 
                 // Skip updating 3pl info when Cancelled, since deliveryEditService.TryReset3plInfo may have reset all statuses already
-                if (!status3plChanged)
+                if (!rideCancelled)
                 {
                     Update3plInfo(order, changedValues);
                 }

@@ -257,13 +257,13 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.ViewModels
             return deliveryOrders
                 .Where(deliveryOrder => deliveryOrder.Courier?.IsExternalCourier() == true)
                 .Where(deliveryOrder => deliveryOrder.CreateTime >= cafeSessionOpenTime.Value)
-                .Select(i =>
+                .Select(deliveryOrder =>
                 {
-                    var rideStatus3pl = i.TryGetOrderExternalDataByKey("status3pl");
-                    var courierName3pl = i.TryGetOrderExternalDataByKey("courierName3pl");
-                    var courierPhoneNumber3pl = i.TryGetOrderExternalDataByKey("courierPhone3pl");
-                    var actualPrice = i.TryGetOrderExternalDataByKey("price3pl");
-                    var estimatePrice = i.TryGetOrderExternalDataByKey("estimatePrice3pl");
+                    var rideStatus3pl = deliveryOrder.TryGetOrderExternalDataByKey("status3pl");
+                    var courierName3pl = deliveryOrder.TryGetOrderExternalDataByKey("courierName3pl");
+                    var courierPhoneNumber3pl = deliveryOrder.TryGetOrderExternalDataByKey("courierPhone3pl");
+                    var actualPrice = deliveryOrder.TryGetOrderExternalDataByKey("price3pl");
+                    var estimatePrice = deliveryOrder.TryGetOrderExternalDataByKey("estimatePrice3pl");
                     
                     // Берем price3pl если есть, иначе estimatePrice3pl
                     var ridePrice = !string.IsNullOrEmpty(actualPrice) ? actualPrice : estimatePrice;
@@ -293,8 +293,8 @@ namespace Resto.Front.Api.LogisticsConnectorPlugin.ViewModels
 
                     return new CourierOrderInfoModel
                     {
-                        OrderNumber = i.Number,
-                        CourierName = string.IsNullOrEmpty(courierName3pl) ? i.Courier?.Name ?? string.Empty : courierName3pl,
+                        OrderNumber = deliveryOrder.Number,
+                        CourierName = string.IsNullOrEmpty(courierName3pl) ? deliveryOrder.Courier?.Name ?? string.Empty : courierName3pl,
                         PhoneNumber = courierPhoneNumber3pl ?? string.Empty,
                         Status = status,
                         StatusText = status.ToUserString(),
